@@ -324,7 +324,7 @@ namespace CalcDiffusNoGui
         /// <summary>
         /// With FoleyLuke nothing is changed here. Otherwise the zero offset is computed only for
         /// None and SubtractPreDTAdjust and passed to the correction. signal is then replaced by
-        /// the float copy made before the correction, so it keeps float precision.
+        /// the corrected float copy, so it keeps float precision.
         /// </summary>
         private static void CalculateBaselinedSignal(BaselineType eBLType, ref double[] time, ref double[] signal)
         {
@@ -339,7 +339,7 @@ namespace CalcDiffusNoGui
                 if (eBLType == BaselineType.None ||
                     eBLType == BaselineType.SubtractPreDTAdjust)
                     fBaseline = CalcZeroOffset(fTime, fSignal);
-                BaseLineCorrection.CorrectBaseLine(time, signal, eBLType, fBaseline, 0);
+                BaseLineCorrection.CorrectBaseLine(fTime, fSignal, eBLType, fBaseline, 0);
                 signal = Float2DoubleArray(fSignal);
             }
         }

@@ -159,9 +159,9 @@ namespace CalcDiffusNoGui
             // Find parameters
             for (int iLine = 0; iLine < iDataBeginIdx; iLine++)
             {
-                // Splitting into at most 2 parts means sLines never has more than 2 entries. In
-                // that case CountOfValues is never 3, and the trim loop never runs.
-                string[] sLines = lines[iLine].Split(cSep, 2);
+                // Layer lines carry two values, so CountOfValues is 3 for them; empty fields after
+                // the third are not counted.
+                string[] sLines = lines[iLine].Split(cSep);
                 int CountOfValues = sLines.Length;
                 for (int i = sLines.Length - 1; i > 2; i--)
                     if (sLines[i].Length == 0)
@@ -172,8 +172,8 @@ namespace CalcDiffusNoGui
 
                 sValue = sLines[1];
 
-                // Material and database are kept as raw text. They are read before the decimal
-                // conversion below, so commas in names are kept.
+                // Material and database are kept as raw text, the first field after the key. They
+                // are read before the decimal conversion below.
                 if (sLines[0] == "#Material")
                 {
                     material = sValue;
@@ -340,7 +340,7 @@ namespace CalcDiffusNoGui
             }
 
             // In the known-layers format the thickness read is the total. The two known layers are
-            // subtracted to leave the unknown layer, so 3.0 - 1.0 - 0.5 gives 2.0 mm.
+            // subtracted to leave the unknown layer, so 3.0 - 1.0 - 0.5 gives 1.5 mm.
             if (nExportVer == 3)
                     physParams.Thickness = physParams.Thickness - physParams.arrKnownLayers[0].Thickness - physParams.arrKnownLayers[1].Thickness;
 

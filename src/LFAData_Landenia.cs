@@ -136,10 +136,9 @@ namespace CalcDiffusNoGui
             }
             for (int i = 0; i < beginDataIdx; i++)
             {
-                // The split has a limit of 2, so values never has more than two elements. A second
-                // value such as "1.5,2.0" stays inside values[1], and the length == 3 branches
-                // below never run.
-                string[] values = lines[i].Split(separator, 2);
+                // A second value such as "1.5,2.0" gives values a third element, so the length == 3
+                // branches below read layer lines; empty fields after the third are not counted.
+                string[] values = lines[i].Split(separator);
                 int length = values.Length;
                 for (int j = values.Length - 1; j > 2; j--)
                     if (values[j].Length == 0)
@@ -148,8 +147,8 @@ namespace CalcDiffusNoGui
                 if (length < 2)
                     continue;
 
-                // Material and database are kept as raw text, before the decimal rewriting below
-                // changes values[1].
+                // Material and database are kept as raw text, the first field after the key, before
+                // the decimal rewriting below changes values[1].
                 strQuantity = values[1];
                 if(values[0] == "#Material")
                 {
