@@ -11,6 +11,8 @@ namespace CalcDiffusNoGui
         /// </summary>
         static void Main(string[] args)
         {
+            // The data files are read as windows-1252 and windows-1250.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             // Any argument count other than 7 prints usage and waits for a key press, so an
             // unattended run blocks here.
             if (args.Length != 7)
