@@ -224,7 +224,7 @@ namespace DiffusivityCalculator
 
         /// <summary>A first round of at most maxEval evaluations, then up to rounds rounds of maxEvalNext from
         /// the best point while the residual falls; status is the number of rounds run. True when the result is
-        /// finite and positive.</summary>
+        /// finite and positive. This replacement saves nothing, whatever save says.</summary>
         public bool Calculate(bool save, int maxEval, int maxEvalNext, int rounds, ref int status)
         {
             double[] x0 = Prepare();
@@ -363,12 +363,13 @@ namespace DiffusivityCalculator
                 || (responseTime[i] >= calc.m_fLeftCalcRng && responseTime[i] <= calc.m_fRightCalcRng))).ToArray();
             double[] w = MathLib.PulseWeights(pulseTime, pulse);
             double cog = w.Select((v, i) => v * pulseTime[i]).Sum();
+            int first = Array.FindIndex(w, v => v > 0), last = Array.FindLastIndex(w, v => v > 0);
             PulseCorrection correction = calc.m_bPulseCorrected ? calc.m_ePulseFit : PulseCorrection.Noe_PCorr;
             double t0 = 0;
             if (correction == PulseCorrection.CGShift_PCorr)
                 t0 = cog;
             else if (correction == PulseCorrection.Num_PCorr)
-                t0 = pulseTime[Array.FindIndex(w, v => v > 0)];
+                t0 = pulseTime[first];
             double tau = cog / 2 / 1000;
             shiftedTime = fitted.Select(i => (responseTime[i] - t0) / 1000).ToArray();
             pulseFactor = shiftedTime.Select(t => StehfestV.Select((v, k) =>
@@ -381,7 +382,6 @@ namespace DiffusivityCalculator
                 return 1.0;
             }).ToArray()).ToArray();
 
-            int first = Array.FindIndex(w, v => v > 0), last = Array.FindLastIndex(w, v => v > 0);
             pulseShape = fitted.Select(i => Interpolate(pulseTime, w, first, last, responseTime[i])).ToArray();
             sqrtWeight = fitted.Select(i => weightLimit && responseTime[i] > weightMult * calc.m_fHalfTime
                 ? Math.Sqrt(weightAfter) : 1.0).ToArray();
@@ -527,7 +527,7 @@ namespace DiffusivityCalculator
                 double rLayers = layers.Sum(l => l.L / (l.Az * l.RhoCp)), length = layers.Sum(l => l.L);
                 double a = length * length / ((rLayers + value) * layers.Sum(l => l.RhoCp * l.L));
                 r.GetInterfaceResistance = new[] { value, deviation };
-                r.GetDiffusivity = new[] { a, a * value / (rLayers + value) * deviation / value };
+                r.GetDiffusivity = new[] { a, a * deviation / (rLayers + value) };
             }
             else
                 r.GetDiffusivity = new[] { value, deviation };

@@ -21,8 +21,7 @@ namespace TMathLibTT
         /// <summary>The correction by number; the pre-trigger samples are looked for from index first on.</summary>
         internal static void Correct(float[] x, float[] y, int type, float offset, int first)
         {
-            double[] preX = x.Skip(first).Where(t => t < 0).Select(t => (double)t).ToArray();
-            double[] preY = y.Skip(first).Take(preX.Length).Select(v => (double)v).ToArray();
+            double[] xs = MathLib.ToDouble(x.Skip(first).ToArray()), ys = MathLib.ToDouble(y.Skip(first).ToArray());
             double intercept = 0, slope = 0;
             switch ((BLCorrectionType)type)
             {
@@ -31,10 +30,10 @@ namespace TMathLibTT
                     intercept = offset;
                     break;
                 case BLCorrectionType.Linear:
-                    (intercept, slope) = Fit.Line(preX, preY);
+                    (intercept, slope) = Fit.Line(xs.Where(t => t < 0).ToArray(), ys.Where((v, i) => xs[i] < 0).ToArray());
                     break;
                 case BLCorrectionType.Horizontal:
-                    intercept = PreTriggerMean(preX, preY);
+                    intercept = PreTriggerMean(xs, ys);
                     break;
                 default:
                     return;
