@@ -183,6 +183,9 @@ namespace DiffusivityCalculator
         bool Axial => model.m_eModel == Model.AxialRC || model.m_eModel == Model.AxialTwoLayerSlot_RC;
         bool ContactModel => model.m_eModel == Model.InPlaneTwoLayerRC;
         internal double[] ResponseTime => responseTime;
+        /// <summary>The layers' thermal resistance (mm2 K/W) and heat capacity (J/(mm2 K)) per area.</summary>
+        double Resistance => layers.Sum(l => l.L / (l.Az * l.RhoCp));
+        double HeatCapacity => layers.Sum(l => l.RhoCp * l.L);
 
         public void SetData(double[] pulseTime, double[] pulse, double[] responseTime, double[] response)
         {
@@ -227,8 +230,7 @@ namespace DiffusivityCalculator
         /// finite and positive. This replacement saves nothing, whatever save says.</summary>
         public bool Calculate(bool save, int maxEval, int maxEvalNext, int rounds, ref int status)
         {
-            double[] x0 = Prepare();
-            bestX = x0;
+            bestX = Prepare();
             bestSsr = double.PositiveInfinity;
             Rounds.Clear();
             status = 0;
@@ -267,16 +269,15 @@ namespace DiffusivityCalculator
             double first;
             if (ContactModel)
             {
-                double rLayers = layers.Sum(l => l.L / (l.Az * l.RhoCp));
-                double rTotal = length * length / (aHalf * layers.Sum(l => l.RhoCp * l.L));
-                first = Start(3, Math.Max(rTotal - rLayers, 0.1 * rLayers));
+                double rTotal = length * length / (aHalf * HeatCapacity);
+                first = Start(3, Math.Max(rTotal - Resistance, 0.1 * Resistance));
             }
             else
             {
                 first = Axial ? Start(2, aHalf) : Start(0, aHalf);
                 sample.Az = Axial ? model.m_PArray[0].Val : first;
             }
-            double h = Start(1, 0.01 / layers.Sum(l => l.L / (l.Az * l.RhoCp)));
+            double h = Start(1, 0.01 / Resistance);
             var x0 = new List<double> { Math.Log(first), Math.Log(h) };
             if (Penetration(m))
                 x0.Add(Math.Log(Start(3, 0.05)));
@@ -524,10 +525,10 @@ namespace DiffusivityCalculator
             if (ContactModel)
             {
                 // one layer of the whole thickness with the same total resistance and heat capacity
-                double rLayers = layers.Sum(l => l.L / (l.Az * l.RhoCp)), length = layers.Sum(l => l.L);
-                double a = length * length / ((rLayers + value) * layers.Sum(l => l.RhoCp * l.L));
+                double length = layers.Sum(l => l.L);
+                double a = length * length / ((Resistance + value) * HeatCapacity);
                 r.GetInterfaceResistance = new[] { value, deviation };
-                r.GetDiffusivity = new[] { a, a * deviation / (rLayers + value) };
+                r.GetDiffusivity = new[] { a, a * deviation / (Resistance + value) };
             }
             else
                 r.GetDiffusivity = new[] { value, deviation };

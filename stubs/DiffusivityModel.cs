@@ -46,17 +46,11 @@ namespace DiffusivityModel
 
     public enum ParameterName { Diffusivity }
 
-    public class LayerParams
+    /// <summary>The Wellenor layer under this face's name.</summary>
+    public class LayerParams : DiffusivityCalculator.LayerParams
     {
-        public double Thickness, Cp, Density, Diffusivity;
-
         public LayerParams(double thickness, double cp, double density, double diffusivity)
-        {
-            Thickness = thickness;
-            Cp = cp;
-            Density = density;
-            Diffusivity = diffusivity;
-        }
+            : base(thickness, cp, density, diffusivity) { }
     }
 
     public class PhysicalParams
