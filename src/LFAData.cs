@@ -514,10 +514,11 @@ namespace CalcDiffusNoGui
             if (!ReadAllLines(out lines, filename))
                 return false;
 
-            // The result of FillResponseData is ignored, so this returns true even when the
-            // detector data marker is missing. In that case responsetime stays null.
+            // A missing detector data marker fails the read, so no calculation runs on a null
+            // responsetime.
             FillResponseParameters(lines);
-            FillResponseData(lines);
+            if (!FillResponseData(lines))
+                return false;
 
             return true;
         }

@@ -473,11 +473,10 @@ namespace CalcDiffusNoGui
             List<string> arrLinesResponse = new List<string>();
             if (!ReadAllLines(out arrLinesResponse, filename)) return false;
 
-            // The results of these two calls are ignored, so a missing "##Detector_data" marker
-            // still counts as success. In that case response stays null, or keeps the values from
-            // an earlier read.
+            // A missing "##Detector_data" marker fails the read, so no calculation runs on a null
+            // response or on the values from an earlier read.
             FillResponseParameters(arrLinesResponse);
-            FillResponseData(arrLinesResponse);
+            if (!FillResponseData(arrLinesResponse)) return false;
             return true;
         }
         private static void FillResponseParameters(List<string> lines)

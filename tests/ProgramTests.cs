@@ -109,20 +109,23 @@ namespace CalcDiffusNoGui.Tests
             }
         }
 
+        [Theory]
+        [InlineData("0")]
+        [InlineData("1")]
+        public void DetectorFileWithoutItsDataMarkerIsNotRead(string family)
+        {
+            string[] files = Files(SingleLayer, ShortPulseTimes, Flash, t => Parker(10, 1, t));
+            File.WriteAllText(files[1], File.ReadAllText(files[1]).Replace("##Detector_data\n", ""));
+            string[] output = null;
+
+            Assert.Contains("Error: Could not read Data!", Printed(() => output = Run(family, "0", "0", "0", files)));
+            Assert.Null(output);
+        }
+
         [Fact]
         public void WrongArgumentCountPrintsTheManual()
         {
-            var console = new StringWriter();
-            Console.SetOut(console);
-            try
-            {
-                Record.Exception(() => Start());   // then waits for a key, which fails on redirected input
-            }
-            finally
-            {
-                Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
-            }
-            Assert.Contains("7 arguments needed.", console.ToString());
+            Assert.Contains("7 arguments needed.", Printed(() => Record.Exception(() => Start())));   // then waits for a key, which fails on redirected input
         }
     }
 }

@@ -123,6 +123,22 @@ namespace CalcDiffusNoGui.Tests
             typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
         }
 
+        /// <summary>What the action prints to the console.</summary>
+        public static string Printed(Action action)
+        {
+            var console = new StringWriter();
+            Console.SetOut(console);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+            }
+            return console.ToString();
+        }
+
         public static double Diffusivity(string[] output)
         {
             return double.Parse(output[6].Split(',')[2], CultureInfo.InvariantCulture);
