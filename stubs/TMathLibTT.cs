@@ -58,8 +58,9 @@ namespace TMathLibTT
             return new[] { (float)HalfTime(ToDouble(xPulse), ToDouble(yPulse), ToDouble(xResp), ToDouble(yResp), smooth, percent / 100.0) };
         }
 
-        /// <summary>Time from the pulse's centre of gravity to the first time the response, as a moving
-        /// average of smooth points, reaches half of fraction of its rise above the pre-trigger mean,
+        /// <summary>Time from the pulse's centre of gravity to the last time the response, as a moving
+        /// average of smooth points, rises through half of fraction of its rise above the pre-trigger
+        /// mean (the last upward crossing, searched from the end, so that an early jump does not count),
         /// interpolated linearly; NaN when it never does.</summary>
         internal static double HalfTime(double[] xPulse, double[] yPulse, double[] xResp, double[] yResp, int smooth, double fraction)
         {
@@ -71,8 +72,8 @@ namespace TMathLibTT
             }).ToArray();
             double baseline = BaseLineCorrection.PreTriggerMean(xResp, s);
             double level = baseline + 0.5 * fraction * (s.Max() - baseline);
-            for (int i = 1; i < s.Length; i++)
-                if (s[i] >= level)
+            for (int i = s.Length - 1; i > 0; i--)
+                if (s[i] >= level && s[i - 1] < level)
                     return xResp[i - 1] + (level - s[i - 1]) / (s[i] - s[i - 1]) * (xResp[i] - xResp[i - 1])
                         - CentreOfGravity(xPulse, yPulse);
             return double.NaN;

@@ -65,6 +65,14 @@ namespace CalcDiffusNoGui.Tests
         }
 
         [Fact]
+        public void PenetrationModel2FitsDataWhoseEarlyJumpTopsHalfTheRise()
+        {
+            string[] files = Files(SingleLayer, ShortPulseTimes, Flash, t => 0.9 * Parker(10, 1, t) + 0.1 * Parker(10, 1, t, 1));   // 10 % absorbed at the rear
+
+            Assert.InRange(Diffusivity(Run("0", "2", "0", "0", files)), 9.8, 10.2);
+        }
+
+        [Fact]
         public void NumericalPulseCorrectionRecoversTheDiffusivityOfALongPulse()
         {
             double[] pulseTimes = Enumerable.Range(0, 181).Select(i => -1 + 0.05 * i).ToArray();

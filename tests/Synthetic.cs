@@ -20,10 +20,11 @@ namespace CalcDiffusNoGui.Tests
             return Math.Abs(t) < 1e-6 ? 1 : 0;
         }
 
-        /// <summary>Parker's adiabatic rear-face curve of a single layer (a mm2/s, L mm, t ms).</summary>
-        public static double Parker(double a, double L, double t)
+        /// <summary>Parker's adiabatic rear-face curve of a single layer (a mm2/s, L mm, t ms); with sign 1 the
+        /// front-face curve.</summary>
+        public static double Parker(double a, double L, double t, double sign = -1)
         {
-            return t <= 0 ? 0 : 1 + 2 * Enumerable.Range(1, 100).Sum(n => Math.Pow(-1, n) * Math.Exp(-n * n * Math.PI * Math.PI * a * t / 1000 / (L * L)));
+            return t <= 0 ? 0 : 1 + 2 * Enumerable.Range(1, 100).Sum(n => Math.Pow(sign, n) * Math.Exp(-n * n * Math.PI * Math.PI * a * t / 1000 / (L * L)));
         }
 
         /// <summary>Rear-face curve of layers in series after a flash at t = 0, no losses, by explicit finite
