@@ -85,7 +85,7 @@ namespace CalcDiffusNoGui
 
             try
             {
-                StreamReader readfile = new StreamReader(filename, Encoding.GetEncoding("windows-1252"));
+                using StreamReader readfile = new StreamReader(filename, Encoding.GetEncoding("windows-1252"));
                 string line = "";
                 while ((line = readfile.ReadLine()) != null)
                 {
@@ -394,8 +394,8 @@ namespace CalcDiffusNoGui
         private static bool FillData(List<string> lines, int begin, out double[] x, out double[] y)
         {
             // The last line of the file is left out of the count. For example, 100 lines with data
-            // starting at index 10 gives 89 rows.
-            int count = lines.Count - begin - 1;
+            // starting at index 10 gives 89 rows; a file that ends before that gives none.
+            int count = Math.Max(lines.Count - begin - 1, 0);
             x = new double[count];
             y = new double[count];
             double fAnalogVal = 0.0;
@@ -454,8 +454,8 @@ namespace CalcDiffusNoGui
 
             for (int i = 0; i < count; i++)
             {
-                // On the first row that fails to parse, reading stops. The remaining entries of x
-                // and y stay 0, but the method still reports success when count > 0.
+                // A row that fails to parse fails the whole series, so no zeros stand in for the
+                // rows after it.
                 if (GetTimeAndSignalFromLine(lines[i + begin], ref fAnalogVal, ref fAnalogVal1, Decsep, cSep))
                 {
                     x[i] = fAnalogVal + fTimeOffset;
@@ -464,7 +464,7 @@ namespace CalcDiffusNoGui
                 else
                 {
                     Console.WriteLine("\n wrong separators\n");
-                    break;
+                    return false;
                 }
             }
 

@@ -64,8 +64,7 @@ namespace CalcDiffusNoGui
         }
         /// <summary>
         /// Returns false when the file cannot be opened or has no lines; the exception is printed,
-        /// not rethrown. The reader is never disposed, so the file handle stays open until
-        /// finalization.
+        /// not rethrown. The reader is disposed when the method ends.
         /// </summary>
         private static bool ReadAllLines(out List<string> lines, string filename)
         {
@@ -74,7 +73,7 @@ namespace CalcDiffusNoGui
             {
                 // Files are decoded as windows-1250, so a header such as "#Sample_temperature/°C"
                 // only matches when the file uses that code page.
-                var reader = new StreamReader(filename, Encoding.GetEncoding("windows-1250"));
+                using var reader = new StreamReader(filename, Encoding.GetEncoding("windows-1250"));
                 string singleLine = "";
                 while ((singleLine = reader.ReadLine()) != null)
                 {
@@ -362,12 +361,12 @@ namespace CalcDiffusNoGui
         }
         /// <summary>
         /// Converts the lines from begin onward into x and y arrays. The last line of the file is
-        /// left out, because len is Count - begin - 1. Lines after one that fails to parse stay 0
-        /// in both arrays.
+        /// left out, because len is Count - begin - 1 (0 when the file ends before that). A line
+        /// that fails to parse fails the whole series.
         /// </summary>
         private static bool FillData(List<string> lines, int begin, out double[] x, out double[] y)
         {
-            int len = lines.Count - begin - 1;
+            int len = Math.Max(lines.Count - begin - 1, 0);
             x = new double[len];
             y = new double[len];
 
@@ -419,8 +418,8 @@ namespace CalcDiffusNoGui
                 }
             }
 
-            // Stops at the first line that will not parse. The remaining entries keep time 0, and
-            // the method still returns true whenever len > 0.
+            // Returns false at the first line that will not parse, so no zeros stand in for the
+            // lines after it.
             for (int i = 0; i < len; i++)
             {
                 if (GetTimeAndSignalFromLine(lines[i + begin], ref t, ref dSig, cDec, cSep))
@@ -431,7 +430,7 @@ namespace CalcDiffusNoGui
                 else
                 {
                     Console.WriteLine("\n wrong separators\n");
-                    break;
+                    return false;
                 }
             }
 

@@ -118,12 +118,18 @@ namespace CalcDiffusNoGui.Tests
         }
 
         [Theory]
-        [InlineData("0")]
-        [InlineData("1")]
-        public void DetectorFileWithoutItsDataMarkerIsNotRead(string family)
+        [InlineData("0", "no marker")]
+        [InlineData("1", "no marker")]
+        [InlineData("0", "no rows")]
+        [InlineData("1", "no rows")]
+        [InlineData("0", "a bad row")]
+        [InlineData("1", "a bad row")]
+        public void DetectorFileWithoutItsMarkerOrWithoutEveryRowIsNotRead(string family, string fault)
         {
             string[] files = Files(SingleLayer, ShortPulseTimes, Flash, t => Parker(10, 1, t));
-            File.WriteAllText(files[1], File.ReadAllText(files[1]).Replace("##Detector_data\n", ""));
+            string text = File.ReadAllText(files[1]);
+            File.WriteAllText(files[1], fault == "no marker" ? text.Replace("##Detector_data\n", "")
+                : fault == "no rows" ? text.Remove(text.IndexOf("-10.000")) : text.Replace("\n50.000,", "\n50.000,x"));
             string[] output = null;
 
             Assert.Contains("Error: Could not read Data!", Printed(() => output = Run(family, "0", "0", "0", files)));
