@@ -209,10 +209,10 @@ namespace CalcDiffusNoGui
                     if (calcsuccess == false)
                     {
                         // retry with unshifted data
-                        physparam = new PhysicalParams(LFAData.physParams);
+                        physparam = new PhysicalParams(physparam);
                         helperModel = new modelParams();
                         helperModel.SetModel(modelparam.m_eModel, LFAData.physParams.UknownLayer);
-                        if (modelparam.m_eModel == Model.InPlaneTwoLayerSlot_RC || modelparam.m_eModel == Model.AxialTwoLayerSlot_RC)
+                        if (modelparam.m_eModel == Model.AxialRC || modelparam.m_eModel == Model.AxialTwoLayerSlot_RC)
                         {
                             helperModel.m_PArray[0].Val = modelparam.m_PArray[0].Val;
                             helperModel.m_PArray[2].Val = modelparam.m_PArray[2].Val;
@@ -230,7 +230,7 @@ namespace CalcDiffusNoGui
                         if (diffusnoRC_calc.GetFlashPulseProcess() != null)
                             best_residual = diffusnoRC_calc.GetFlashPulseProcess().GetR2;
                         else
-                            best_residual = diffus_calc.GetCircularSlotProcess().GetR2;
+                            best_residual = diffusnoRC_calc.GetCircularSlotProcess().GetR2;
 
                         if ((calcsuccess2 == true) && ((calcsuccess == false) || ((calcsuccess == true) && (best_residual > best_residual2))))
                         {
@@ -252,9 +252,9 @@ namespace CalcDiffusNoGui
                 }
 
                 LFAData.diffusivity = optdiffus;
-                // The spread is taken from the flash-pulse process even when the calculation did
-                // not succeed.
-                LFAData.diffusivityStdDev = diffus_calc.GetFlashPulseProcess().GetDiffusivity[1];
+                // The spread is taken from the flash-pulse process, or the circular-slot process where
+                // there is none, even when the calculation did not succeed.
+                LFAData.diffusivityStdDev = (diffus_calc.GetFlashPulseProcess() ?? diffus_calc.GetCircularSlotProcess()).GetDiffusivity[1];
                 int nPointsFitCalc = diffus_calc.GetFit(ref LFAData.responseFit);
             } // if matchingModel   
         }
