@@ -82,6 +82,10 @@ namespace CalcDiffusNoGui
                         LFAData_Landenia.WriteDiffusToFile(args[6]);
                     }
                 }
+                else
+                {
+                    Console.WriteLine("first argument not 0 or 1");
+                }
             }
             
         }
