@@ -319,7 +319,7 @@ namespace CalcDiffusNoGui
                 fOffset = CalcZeroOffset(Xfl_detector, Yfl_detector);
 
             var mathBlCor = new BaseLineCorrection();
-            mathBlCor.CorrectBaseLine(Xfl_detector, Yfl_detector, (BLCorrectionType)(byte)eBLType, fOffset);
+            mathBlCor.CorrectBaseLine(Xfl_detector, Yfl_detector, (BLCorrectionType)eBLType, fOffset);
 
             signal = Float2DoubleArray(Yfl_detector);
         }

@@ -159,7 +159,7 @@ namespace CalcDiffusNoGui
                 bCalc = true;
             }
             
-            double fHT= 0.0f;
+            double fHT= 0.0;
             if (bCalc)
             {
                 // The response arrays are passed by ref and overwritten with the baselined signal.
@@ -240,7 +240,7 @@ namespace CalcDiffusNoGui
                     }
                     calcultor.SetCalcWeightLimit(true, 3, 0.1f);
                 }
-                double autoDiffusivity = 0.0f;
+                double autoDiffusivity = 0.0;
                 bool autoSaveResultsToFile = false;
                 int autoIterations = 80;
                 int autoExceedLimit = 100;

@@ -88,7 +88,7 @@ namespace DiffusivityModel
         public void SetModel(ModelType model, int unknownLayer)
         {
             var engine = new DiffusivityCalculator.modelParams();
-            engine.SetModel((Model)(int)model, unknownLayer);
+            engine.SetModel((Model)model, unknownLayer);
             FieldCopy.Copy(engine, this);
         }
     }
