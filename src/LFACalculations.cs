@@ -17,7 +17,6 @@ namespace CalcDiffusNoGui
         /// </summary>
         public static void Calculate(int modelNr, int pulseCorrection, int baselineCorrection)
         {
-            bool bUpdatePulse = false;
             bool bFullRange;
             float CalculationRangeLow;
             float CalculationRangeUp;
@@ -113,7 +112,7 @@ namespace CalcDiffusNoGui
                     }
                     matchingModel = true; 
                     break;
-                case 12: modelparam.SetModel(DiffusivityCalculator.Model.InPlaneSlotPenetration, physparam.UknownLayer); bUpdatePulse = true; matchingModel = true; break;
+                case 12: modelparam.SetModel(DiffusivityCalculator.Model.InPlaneSlotPenetration, physparam.UknownLayer); matchingModel = true; break;
                 default: break;
             }
 
@@ -132,13 +131,11 @@ namespace CalcDiffusNoGui
                 int arrSize = LFAData.pulsetime.Length;
                 double[] doublePulseTime = new double[arrSize];
                 float[] Xpulse_floatShifted = new float[arrSize];
-                float[] Xpulse_float = new float[arrSize];
                 float[] Ypulse_float = new float[arrSize];
                 for (int valIdx = 0; valIdx < LFAData.pulsetime.Length; valIdx++)
                 {
-                    Xpulse_float[valIdx] = (float)LFAData.pulsetime[valIdx];
                     // The shifted double times go to the calculator, while the float copies feed
-                    // the half-time search. The unshifted float copies are not read further on.
+                    // the half-time search.
                     doublePulseTime[valIdx] = LFAData.pulsetime[valIdx] + timeOffset_CalcPulse;
                     Xpulse_floatShifted[valIdx] = (float)doublePulseTime[valIdx];
                     Ypulse_float[valIdx] = (float)LFAData.pulse[valIdx];
@@ -147,11 +144,9 @@ namespace CalcDiffusNoGui
                 arrSize = LFAData.responsetime.Length;
                 double[] doubleDetTime = new double[arrSize];
                 float[] Xresponse_floatShifted = new float[arrSize];
-                float[] Xresponse_float = new float[arrSize];
                 float[] Yresponse_float = new float[arrSize];
                 for (int valIdx = 0; valIdx < LFAData.responsetime.Length; valIdx++)
                 {
-                    Xresponse_float[valIdx] = (float)LFAData.responsetime[valIdx];
                     doubleDetTime[valIdx] = LFAData.responsetime[valIdx] + timeOffset_CalcSignal;
                     Xresponse_floatShifted[valIdx] = (float)doubleDetTime[valIdx];
                     Yresponse_float[valIdx] = (float)LFAData.response[valIdx];
@@ -242,7 +237,6 @@ namespace CalcDiffusNoGui
 
                 if (calcsuccess)
                 {
-                    bool bShowOTP2 = false;
                     optdiffus = diffus_calc.GetDiffusivity();                    
                     
                     // For this model the reported value is the first interface resistance divided
@@ -255,7 +249,7 @@ namespace CalcDiffusNoGui
                 // The spread is taken from the flash-pulse process, or the circular-slot process where
                 // there is none, even when the calculation did not succeed.
                 LFAData.diffusivityStdDev = (diffus_calc.GetFlashPulseProcess() ?? diffus_calc.GetCircularSlotProcess()).GetDiffusivity[1];
-                int nPointsFitCalc = diffus_calc.GetFit(ref LFAData.responseFit);
+                diffus_calc.GetFit(ref LFAData.responseFit);
             } // if matchingModel   
         }
 

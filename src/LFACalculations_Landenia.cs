@@ -172,11 +172,9 @@ namespace CalcDiffusNoGui
                 int len = LFAData_Landenia.pulsetime.Length;
                 double[] pulseTime = new double[len];
                 float[] pulseTimes = new float[len];
-                float[] pulsetaxis = new float[len];
                 float[] pulseSignalf = new float[len];
                 for (int i = 0; i < LFAData_Landenia.pulsetime.Length; i++)
                 {
-                    pulsetaxis[i] = (float)LFAData_Landenia.pulsetime[i];
                     // The shifted times feed the calculator. The pulse and detector shifts are 0
                     // unless they are set elsewhere.
                     pulseTime[i] = LFAData_Landenia.pulsetime[i] + pulseT;
@@ -186,11 +184,9 @@ namespace CalcDiffusNoGui
                 len = LFAData_Landenia.responsetime.Length;
                 double[] responseTime = new double[len];
                 float[] respTimef = new float[len];
-                float[] respTaxis = new float[len];
                 float[] respSignalf = new float[len];
                 for (int i = 0; i < LFAData_Landenia.responsetime.Length; i++)
                 {
-                    respTaxis[i] = (float)LFAData_Landenia.responsetime[i];
                     responseTime[i] = LFAData_Landenia.responsetime[i] + detT;
                     respTimef[i] = (float)responseTime[i];
                     respSignalf[i] = (float)LFAData_Landenia.response[i];
