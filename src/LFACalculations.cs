@@ -152,8 +152,7 @@ namespace CalcDiffusNoGui
                     Yresponse_float[valIdx] = (float)LFAData.response[valIdx];
                 }
 
-                float[] halfTimeArray = null;
-                halfTimeArray = MathLib.FindHalfTimeMaxData2(Xpulse_floatShifted, Ypulse_float, Xresponse_floatShifted, Yresponse_float, 1, 100);
+                float[] halfTimeArray = MathLib.FindHalfTimeMaxData2(Xpulse_floatShifted, Ypulse_float, Xresponse_floatShifted, Yresponse_float, 1, 100);
                 HalfTimePos = halfTimeArray[0];
                 calcparam.m_fHalfTime = HalfTimePos;
 
@@ -182,8 +181,7 @@ namespace CalcDiffusNoGui
                 int afterFirstMaxFuncEval = 100;
                 int calcStatus = 0;
 
-                bool calcsuccess = false;
-                calcsuccess = diffus_calc.Calculate(false, simplexMaxFuncEval,
+                bool calcsuccess = diffus_calc.Calculate(false, simplexMaxFuncEval,
                     afterFirstMaxFuncEval,
                     5, ref calcStatus);
 
@@ -216,8 +214,7 @@ namespace CalcDiffusNoGui
                         diffusnoRC_calc.SetData(LFAData.pulsetime, LFAData.pulse, LFAData.responsetime, LFAData.response);
                         diffusnoRC_calc.SetInPlaneVer(0);
                         diffusnoRC_calc.SetCalcWeightLimit(true, 3, 0.1f);
-                        bool calcsuccess2 = false;
-                        calcsuccess2 = diffusnoRC_calc.Calculate(false, simplexMaxFuncEval,
+                        bool calcsuccess2 = diffusnoRC_calc.Calculate(false, simplexMaxFuncEval,
                             afterFirstMaxFuncEval,
                             5, ref calcStatus);
 

@@ -381,13 +381,11 @@ namespace CalcDiffusNoGui
 
         private static int GetHTLimitMultiplier()
         {
-            int HTLIMITMULT = LFAData_Landenia.HTMult;
-            return HTLIMITMULT;
+            return LFAData_Landenia.HTMult;
         }
         private static float GetWeightAfterLimit()
         {
-            float AddWeightAftLimit = (float)LFAData_Landenia.valAfterLimit;
-            return AddWeightAftLimit;
+            return (float)LFAData_Landenia.valAfterLimit;
         }
     }
 }

@@ -62,7 +62,7 @@ namespace CalcDiffusNoGui
 
         private static bool ReadPulse(string pulseCSVDir)
         {
-            List<string> lines = new List<string>();
+            List<string> lines;
             if (!ReadAllLines(out lines, pulseCSVDir))
                 return false;
             else
@@ -386,9 +386,7 @@ namespace CalcDiffusNoGui
             if (iDataBeginIdx < 0)
                 return false;
 
-            bool retval = FillData(lines, iDataBeginIdx, out pulsetime, out pulse);
-
-            return retval;
+            return FillData(lines, iDataBeginIdx, out pulsetime, out pulse);
         }
 
         private static bool FillData(List<string> lines, int begin, out double[] x, out double[] y)
@@ -508,10 +506,8 @@ namespace CalcDiffusNoGui
 
         private static bool ReadResponse(string detectorCSVDir)
         {
-            string filename = detectorCSVDir;
-
-            List<string> lines = new List<string>();
-            if (!ReadAllLines(out lines, filename))
+            List<string> lines;
+            if (!ReadAllLines(out lines, detectorCSVDir))
                 return false;
 
             // A missing detector data marker fails the read, so no calculation runs on a null

@@ -56,7 +56,7 @@ namespace CalcDiffusNoGui
         }
         private static bool ReadPulse(string pulseCSVDir)
         {
-            List<string> arrLines = new List<string>();
+            List<string> arrLines;
             if (!ReadAllLines(out arrLines, pulseCSVDir))return false;
             if (!FillPulseParameters(arrLines))return false;
             if (!FillPulseData(arrLines))return false;
@@ -356,8 +356,7 @@ namespace CalcDiffusNoGui
             if (beginDataIdx < 0)
                 return false;
 
-            bool bRes = FillData(lines, beginDataIdx, out pulsetime, out pulse);
-            return bRes;
+            return FillData(lines, beginDataIdx, out pulsetime, out pulse);
         }
         /// <summary>
         /// Converts the lines from begin onward into x and y arrays. The last line of the file is
@@ -468,9 +467,8 @@ namespace CalcDiffusNoGui
 
         private static bool ReadResponse(string detectorCSVDir)
         {
-            string filename = detectorCSVDir;
-            List<string> arrLinesResponse = new List<string>();
-            if (!ReadAllLines(out arrLinesResponse, filename)) return false;
+            List<string> arrLinesResponse;
+            if (!ReadAllLines(out arrLinesResponse, detectorCSVDir)) return false;
 
             // A missing "##Detector_data" marker fails the read, so no calculation runs on a null
             // response or on the values from an earlier read.
