@@ -211,14 +211,14 @@ namespace CalcDiffusNoGui
                     modelParamsTemp.m_PArray[0].Val = modparams.m_PArray[0].Val;
                     modelParamsTemp.m_PArray[2].Val = modparams.m_PArray[2].Val;
                 }
-                Calculator calcultor = new Calculator(modelParamsTemp, physParamsAdj, calcParmsNew);
+                Calculator calculator = new Calculator(modelParamsTemp, physParamsAdj, calcParmsNew);
                 
 
-                calcultor.SetData(pulseTime, LFAData_Landenia.pulse, responseTime, LFAData_Landenia.response);
+                calculator.SetData(pulseTime, LFAData_Landenia.pulse, responseTime, LFAData_Landenia.response);
                 
                 // Only the Cowan radial model gets the weight limit.
                 if (modparams.m_eModel == ModelType.Cowan_Radial)
-                    calcultor.SetCalcWeightLimit(true, 3, 0.3f);
+                    calculator.SetCalcWeightLimit(true, 3, 0.3f);
 
                 // <------ HT limit ---------------
                 bool bHTLimit = false;
@@ -234,7 +234,7 @@ namespace CalcDiffusNoGui
                         Console.WriteLine("Wrong values of limits!");
                         return;
                     }
-                    calcultor.SetCalcWeightLimit(true, 3, 0.1f);
+                    calculator.SetCalcWeightLimit(true, 3, 0.1f);
                 }
                 double autoDiffusivity = 0.0;
                 bool autoSaveResultsToFile = false;
@@ -244,19 +244,19 @@ namespace CalcDiffusNoGui
                 int iUsed = 0;
                 // Up to 80 iterations. The other arguments are passed through to the calculator as
                 // they are.
-                DiffusivityModel.LFA_ProcessingResult[] calcRes = calcultor.Calculate(autoSaveResultsToFile, autoIterations, autoExceedLimit, iUse, ref iUsed);
+                DiffusivityModel.LFA_ProcessingResult[] calcRes = calculator.Calculate(autoSaveResultsToFile, autoIterations, autoExceedLimit, iUse, ref iUsed);
 
                 bool fCalculate = (calcRes != null);
                 if (fCalculate)
                 {
-                    autoDiffusivity = calcultor.GetDiffusivity();
+                    autoDiffusivity = calculator.GetDiffusivity();
                 }
                 // Diffusivity stays 0 when Calculate returns null. The standard deviation and fit
                 // are still read from the last processing entry, so processing must not be empty.
                 LFAData_Landenia.diffusivity = autoDiffusivity;
-                LFAData_Landenia.diffusivityStdDev = calcultor.processing[calcultor.processing.Length - 1].GetParameterValueAndError(ParameterName.Diffusivity)[1];
-                LFAData_Landenia.responseFit = calcultor.processing[calcultor.processing.Length - 1].optimizationResult.fit.y;
-                LFAData_Landenia.responseFitTime = calcultor.processing[calcultor.processing.Length - 1].optimizationResult.fit.x;
+                LFAData_Landenia.diffusivityStdDev = calculator.processing[calculator.processing.Length - 1].GetParameterValueAndError(ParameterName.Diffusivity)[1];
+                LFAData_Landenia.responseFit = calculator.processing[calculator.processing.Length - 1].optimizationResult.fit.y;
+                LFAData_Landenia.responseFitTime = calculator.processing[calculator.processing.Length - 1].optimizationResult.fit.x;
             }
         }
 

@@ -189,8 +189,8 @@ namespace CalcDiffusNoGui
                 if (sLines[1].Contains(","))
                     sLines[1] = sLines[1].Replace(',', '.');
 
-                string cDecSep_ = System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
-                sLines[1] = sLines[1].Replace('.', cDecSep_[0]);
+                string decimalSeparator = System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
+                sLines[1] = sLines[1].Replace('.', decimalSeparator[0]);
 
                 // Lines whose value is not numeric are skipped, including the text-only keys
                 // handled above.
@@ -364,11 +364,11 @@ namespace CalcDiffusNoGui
         private static int FindBeginDataIdx(List<string> lines, string pattern, int shiftIdx)
         {
             int iDataBeginIdx = -1;
-            for (int E = 0; E < lines.Count; E++)
+            for (int i = 0; i < lines.Count; i++)
             {
-                if (lines[E].StartsWith(pattern))
+                if (lines[i].StartsWith(pattern))
                 {
-                    iDataBeginIdx = E + shiftIdx;
+                    iDataBeginIdx = i + shiftIdx;
                     break;
                 }
             }
@@ -480,13 +480,13 @@ namespace CalcDiffusNoGui
                 float fTemp;
                 float fTemp2;
 
-                string cDecSep_ = System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
+                string decimalSeparator = System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
 
                 // Every field has its decimal mark mapped to the current culture's separator
                 // before float parsing. Values therefore carry float precision even though they
                 // are stored as double.
                 for (int i = 0; i < lineArray.Length; i++)
-                    lineArray[i] = lineArray[i].Replace(cDec, cDecSep_[0]);
+                    lineArray[i] = lineArray[i].Replace(cDec, decimalSeparator[0]);
 
                 if (float.TryParse(lineArray[0], out fTemp))
                     time = fTemp;

@@ -106,7 +106,7 @@ namespace CalcDiffusNoGui
             float fVal;
             float fVal2 = 0.0f;
             string strQuantity = "";
-            int known_layers = 1;
+            int nExportVer = 1;
             // A layer section decides how the three-field lines are read: "##Layers" gives mode 2,
             // where one of two layers is unknown, and "##Known_layers" gives mode 3, with two
             // known layers plus a total thickness. The first marker found wins.
@@ -115,21 +115,21 @@ namespace CalcDiffusNoGui
                 if (line == "##Layers")
                 {
                     physParams.arrKnownLayers = new List<LayerParams>();
-                    LayerParams OneLayerParams = new LayerParams(-1, -1, -1, -1);
-                    physParams.arrKnownLayers.Add(OneLayerParams);
-                    LayerParams Second = new LayerParams(-1, -1, -1, -1);
-                    physParams.arrKnownLayers.Add(Second);
-                    known_layers = 2;
+                    LayerParams layerR0 = new LayerParams(-1, -1, -1, -1);
+                    physParams.arrKnownLayers.Add(layerR0);
+                    LayerParams layerR1 = new LayerParams(-1, -1, -1, -1);
+                    physParams.arrKnownLayers.Add(layerR1);
+                    nExportVer = 2;
                     break;
                 }
                 else if (line == "##Known_layers")
                 {
                     physParams.arrKnownLayers = new List<LayerParams>();
-                    LayerParams OneLayerParams = new LayerParams(-1, -1, -1, -1);
-                    physParams.arrKnownLayers.Add(OneLayerParams);
-                    LayerParams Second = new LayerParams(-1, -1, -1, -1);
-                    physParams.arrKnownLayers.Add(Second);
-                    known_layers = 3;
+                    LayerParams layerR1 = new LayerParams(-1, -1, -1, -1);
+                    physParams.arrKnownLayers.Add(layerR1);
+                    LayerParams layerR2 = new LayerParams(-1, -1, -1, -1);
+                    physParams.arrKnownLayers.Add(layerR2);
+                    nExportVer = 3;
                     break;
                 }
             }
@@ -163,8 +163,8 @@ namespace CalcDiffusNoGui
                 if (values[1].Contains(","))
                     values[1] = values[1].Replace(',', '.');
 
-                string NumberSeparator = NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
-                values[1] = values[1].Replace('.', NumberSeparator[0]);
+                string decimalSeparator = NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
+                values[1] = values[1].Replace('.', decimalSeparator[0]);
                 if (!(float.TryParse(values[1], out fVal))) continue;
                 if ((length == 3) && !float.TryParse(values[2], out fVal2)) continue;
 
@@ -201,7 +201,7 @@ namespace CalcDiffusNoGui
                             physParams.Thickness = fVal;
                         else if (length == 3)
                         {
-                            if (known_layers == 2)
+                            if (nExportVer == 2)
                             {
                                 // In mode 2 the first value belongs to the first layer in the
                                 // file. When the unknown layer is index 1, the second value is
@@ -220,7 +220,7 @@ namespace CalcDiffusNoGui
                                     physParams.arrKnownLayers[1].Thickness = fVal;
                                 }
                             }
-                            else if (known_layers == 3)
+                            else if (nExportVer == 3)
                             {
                                 physParams.arrKnownLayers[0].Thickness = fVal;
                                 physParams.arrKnownLayers[1].Thickness = fVal2;
@@ -233,7 +233,7 @@ namespace CalcDiffusNoGui
                             physParams.Cp = fVal;
                         else if (length == 3)
                         {
-                            if (known_layers == 2)
+                            if (nExportVer == 2)
                             {
                                 if (physParams.UknownLayer == 1)
                                 {
@@ -248,7 +248,7 @@ namespace CalcDiffusNoGui
                                     physParams.arrKnownLayers[1].Cp = fVal;
                                 }
                             }
-                            else if (known_layers == 3)
+                            else if (nExportVer == 3)
                             {
                                 physParams.arrKnownLayers[0].Cp = fVal;
                                 physParams.arrKnownLayers[1].Cp = fVal2;
@@ -260,7 +260,7 @@ namespace CalcDiffusNoGui
                             physParams.Density = fVal;
                         else if (length == 3)
                         {
-                            if (known_layers == 2)
+                            if (nExportVer == 2)
                             {
                                 if (physParams.UknownLayer == 1)
                                 {
@@ -275,7 +275,7 @@ namespace CalcDiffusNoGui
                                     physParams.arrKnownLayers[1].Density = fVal;
                                 }
                             }
-                            else if (known_layers == 3)
+                            else if (nExportVer == 3)
                             {
                                 physParams.arrKnownLayers[0].Density = fVal;
                                 physParams.arrKnownLayers[1].Density = fVal2;
@@ -284,7 +284,7 @@ namespace CalcDiffusNoGui
                             break;
                     case "#Thermal_diffusivity_T/(mm^2/s)":
                         if (length == 3)
-                            if (known_layers == 2) 
+                            if (nExportVer == 2) 
                             {
                                 if (physParams.UknownLayer == 1)
                                 {
@@ -297,7 +297,7 @@ namespace CalcDiffusNoGui
                                     physParams.arrKnownLayers[1].Diffusivity = fVal;
                                 }
                             }
-                            else if (known_layers == 3)
+                            else if (nExportVer == 3)
                             {
                                 physParams.arrKnownLayers[0].Diffusivity = fVal;
                                 physParams.arrKnownLayers[1].Diffusivity = fVal2;
@@ -317,7 +317,7 @@ namespace CalcDiffusNoGui
             }
             // In mode 3 "#Thickness_RT/mm" holds the total thickness; the two known layers are
             // subtracted to get the unknown one. For example, 3.0 - 1.0 - 0.5 gives 1.5.
-            if (known_layers == 3)
+            if (nExportVer == 3)
                 physParams.Thickness = physParams.Thickness - physParams.arrKnownLayers[0].Thickness - physParams.arrKnownLayers[1].Thickness;
 
              if (physParams.Diameter <= 0.1)
@@ -448,9 +448,9 @@ namespace CalcDiffusNoGui
             {
                 float tVal;
                 float dSignal;
-                string NumberSeparator = NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
+                string decimalSeparator = NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
                 for (int j = 0; j < values.Length; j++)
-                    values[j] = values[j].Replace(cDec, NumberSeparator[0]);
+                    values[j] = values[j].Replace(cDec, decimalSeparator[0]);
                 if (float.TryParse(values[0], out tVal))
                     time = tVal;
                 else
