@@ -443,8 +443,6 @@ namespace CalcDiffusNoGui
                             Decsep = arrCharSep[j];
                             cSep = arrCharSep[i];
                         }
-                        else
-                            System.Diagnostics.Debug.Assert(true);
                     }
                 }
             }

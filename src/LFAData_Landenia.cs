@@ -409,8 +409,6 @@ namespace CalcDiffusNoGui
                                     cDec = arrSeps[j];
                                     cSep = arrSeps[i];
                                 }
-                                else
-                                    System.Diagnostics.Debug.Assert(true);
                             }
                         }
                     }
